@@ -73,5 +73,19 @@ namespace Fenvilin.Tests
 
             Assert.Equal(new[] { "pears" }, StoredProducts(unitOfWork));
         }
+
+        [Fact]
+        public void LineAddedAndRemovedInOneUnitOfWorkIsNeverStored()
+        {
+            using var unitOfWork = Open();
+            var order = StoredOrder(unitOfWork, "apples");
+            var plums = new OrderLine { Product = "plums" };
+            order.Lines.Add(plums);
+            unitOfWork.GetContext<ShopContext>().Add(plums);
+            order.RemoveLine(plums);
+            unitOfWork.Commit();
+
+            Assert.Equal(new[] { "apples" }, StoredProducts(unitOfWork));
+        }
     }
 }

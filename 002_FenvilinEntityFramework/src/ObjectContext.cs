@@ -74,12 +74,8 @@ namespace Fenvilin.EntityFramework
                 {
                     propertyInfo.SetValue(entity, _resolveType(propertyInfo.PropertyType), null);
                 }
-
-                // This call sits inside the property loop, so it runs once per public property and
-                // subscribes the same handler that many times; with zero public properties it
-                // never runs.
-                SetEntityRemovedEvent(entity, objectStateManager);
             }
+            SetEntityRemovedEvent(entity, objectStateManager);
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
