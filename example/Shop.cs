@@ -50,12 +50,13 @@ namespace Fenvilin.Example
     public class ShopContext : ObjectContext
     {
         public const string DatabaseFile = "shop.db";
+        private const string ConnectionString = "Data Source=" + DatabaseFile;
         private const string Schema =
             "CREATE TABLE Orders (Id INTEGER PRIMARY KEY, Customer TEXT);" +
             "CREATE TABLE OrderLines (Id INTEGER PRIMARY KEY, OrderId INTEGER NOT NULL REFERENCES Orders (Id), Product TEXT);";
 
         public ShopContext()
-            : base("Data Source=" + DatabaseFile, x => x == typeof(IGreeter), x => new Greeter())
+            : base(ConnectionString, x => x == typeof(IGreeter), x => new Greeter())
         {
         }
 
@@ -67,10 +68,11 @@ namespace Fenvilin.Example
         public static void CreateDatabase()
         {
             File.Delete(DatabaseFile);
-            using (var connection = new SQLiteConnection("Data Source=" + DatabaseFile))
+            using (var connection = new SQLiteConnection(ConnectionString))
+            using (var command = new SQLiteCommand(Schema, connection))
             {
                 connection.Open();
-                new SQLiteCommand(Schema, connection).ExecuteNonQuery();
+                command.ExecuteNonQuery();
             }
         }
     }
