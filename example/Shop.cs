@@ -49,7 +49,7 @@ namespace Fenvilin.Example
 
     public class ShopContext : ObjectContext
     {
-        public const string DatabaseFile = "shop.db";
+        private const string DatabaseFile = "shop.db";
         private const string ConnectionString = "Data Source=" + DatabaseFile;
         private const string Schema =
             "CREATE TABLE Orders (Id INTEGER PRIMARY KEY, Customer TEXT);" +
