@@ -68,8 +68,7 @@ namespace Fenvilin
         private readonly IDictionary<Type, Func<IObjectContext>> _contextFactories = new Dictionary<Type, Func<IObjectContext>>();
         public Configuration WithContext<T>() where T : IObjectContext, new()
         {
-            // For a class type default(T) is null, so this creates a new T on each factory call.
-            this.WithContext<T>(() => default(T) != null ? default(T) : new T());
+            this.WithContext<T>(() => new T());
             return this;
         }
         public Configuration WithContext<T>(Func<IObjectContext> factory)
