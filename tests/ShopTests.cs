@@ -6,7 +6,8 @@ using Xunit;
 namespace Fenvilin.Tests
 {
     /// <summary>
-    /// Jobs 5 to 7 through UnitOfWork and ShopContext, each from fresh tables in shop.db.
+    /// Storing, container filling and removal through UnitOfWork and ShopContext, each from fresh
+    /// tables in shop.db.
     /// </summary>
     public class ShopTests
     {
